@@ -1,0 +1,7 @@
+namespace Renlerio.Services.Publisher
+{
+    internal enum AuthenticationType
+    {
+        Anonymous, Windows, Explicit
+    }
+}

@@ -1,0 +1,60 @@
+using System;
+using System.Net;
+using System.Reflection;
+
+using Renlerio.Common.Utility;
+using Renlerio.MPC.Common.Integration;
+using Renlerio.MPC.Common.Integration.NetSuite;
+using Renlerio.NetSuite.Core;
+using Renlerio.Services.Publisher.Contracts;
+
+namespace Renlerio.Services.Publisher
+{
+	internal sealed class NetSuiteTarget : ITarget
+	{
+		private readonly TargetSite _targetSite;
+		private readonly NetSuiteIdentifier _nsIdentifier;
+
+		public NetSuiteTarget(TargetSite targetSite)
+		{
+			this._targetSite = targetSite;
+			this._nsIdentifier = ((NetSuiteIntegration)targetSite.Integration).CopyNetSuiteIdentifier();
+		}
+
+		TargetSite ITarget.TargetSite
+		{
+			get { return this._targetSite; }
+		}
+
+		void ITarget.ValidateCredentials(NetworkCredential credentials)
+		{
+			try
+			{
+				// Basic syncronous exchange with NetSuite
+				using (NsServiceFactory.CreateServiceProxy(new NsServiceCredential(this._nsIdentifier, credentials.UserName, credentials.Password))) {}
+			}
+			catch (TargetInvocationException tiex)
+			{
+				throw tiex.InnerException;
+			}
+		}
+
+		GetIntegrationInfoResults ITarget.IntegrationInfo
+		{
+			get
+			{
+				var mscrm = this._targetSite.Integration as NetSuiteIntegration;
+
+				return new GetIntegrationInfoResults
+				{
+					IntegrationType = HostIntegrationType.NetSuite.ToStringValue(),
+					NetSuiteVersion = mscrm.Version.ToStringValue(),
+					NetSuiteAccount = mscrm.Account,
+					NetSuiteIsSandbox = mscrm.IsSandbox,
+					NetSuiteIsBeta = mscrm.IsBeta,
+					ConfiguratorUrl = mscrm.ConfiguratorUrl
+				};
+			}
+		}
+	}
+}
