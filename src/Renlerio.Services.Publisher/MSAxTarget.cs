@@ -6,7 +6,6 @@ using Renlerio.Common.Utility;
 using Renlerio.MPC.Common.Integration;
 using Renlerio.MPC.Common.Integration.MSAx;
 using Renlerio.MSAx.Core;
-using Renlerio.MSAx.Core.Extensions;
 using Renlerio.MSAx.Core.Sdk;
 using Renlerio.MSAx.Core.Sdk.Ax2012.ProxyDefinitions;
 using Renlerio.MSAx.Core.Sdk.Ax7;

@@ -6,7 +6,6 @@ using Renlerio.MPC.Common.Integration;
 using Renlerio.MPC.Common.Integration.Salesforce;
 using Renlerio.Salesforce.Core;
 using Renlerio.Salesforce.Core.Contracts;
-using Renlerio.Salesforce.Core.Framework;
 using Renlerio.Salesforce.Core.Sdk;
 using Renlerio.Salesforce.Core.Sdk.Contracts;
 using Renlerio.Salesforce.Core.Sdk.Inject;

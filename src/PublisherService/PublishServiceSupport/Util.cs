@@ -270,7 +270,7 @@ namespace Renlerio.Services.Publisher
             if (!useCrmFederation(xmlDoc))
                 return;
 
-            var federationWebConfigPath = Path.Combine(webPath, Path.GetFileName(webPath).AreEqual("renlerio") ? @"..\experlogix.federation\web.config" : @"renlerio.federation\web.config");
+            var federationWebConfigPath = Path.Combine(webPath, Path.GetFileName(webPath).AreEqual("renlerio") ? @"../experlogix.federation/web.config" : @"renlerio.federation/web.config");
             if (!File.Exists(Path.GetFullPath(federationWebConfigPath)))
                 return;
 

@@ -1,6 +1,4 @@
 using System.Security.Cryptography;
-using Renlerio.MPC.Common.Security;
-using Renlerio.MPC.Common.Services.Logging;
 using Renlerio.MPC.Common.Integration;
 using System.Net;
 using Renlerio.Services.Publisher.Contracts;
