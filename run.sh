@@ -27,7 +27,7 @@ build() {
 # start_services RUN_DIR: MariaDB with the schema, the mail sink, and the site under fastcgi-mono-server4 behind nginx.
 start_services() {
     RUN="$1"; SITE="$RUN/site"
-    mkdir -p "$RUN/Maildir" "$SITE/App_Data/Configurator/renlerio/bin" "$SITE/bin"
+    mkdir -p "$RUN/Maildir/tmp" "$RUN/Maildir/new" "$RUN/Maildir/cur" "$SITE/App_Data/Configurator/renlerio/bin" "$SITE/bin"
     cp "$ROOT/src/Publish.svc" "$ROOT/src/web.config" "$SITE/"
     cp -r "$ROOT"/src/bin/Release/net48/* "$SITE/bin/"
     cp "$ROOT/src/TargetSites.xml" "$ROOT/stubs/StandInAccounts.xml" "$SITE/App_Data/"

@@ -26,13 +26,14 @@ namespace Renlerio.Common.DataAccess
         public string UserName { get; private set; }
         public string Password { get; private set; }
 
-        /// <summary>A MySqlConnector connection string; the server is "host" or "host,port".</summary>
+        /// <summary>A MySqlConnector connection string; the server is "host" or "host,port". No enlisting in
+        /// System.Transactions: under Mono it left pooled connections in transactions that read old snapshots.</summary>
         public string ConnectionString
         {
             get
             {
                 var parts = (Server ?? string.Empty).Split(',', ':');
-                var builder = new MySqlConnectionStringBuilder { Server = parts[0], Database = Database ?? string.Empty, UserID = UserName ?? string.Empty, Password = Password ?? string.Empty };
+                var builder = new MySqlConnectionStringBuilder { Server = parts[0], Database = Database ?? string.Empty, UserID = UserName ?? string.Empty, Password = Password ?? string.Empty, AutoEnlist = false };
                 if (parts.Length > 1) builder.Port = uint.Parse(parts[1]);
                 return builder.ConnectionString;
             }

@@ -4,7 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.ServiceModel;
-using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 using Renlerio.Common.Utility;
@@ -44,11 +44,18 @@ namespace Renlerio.Services.Publisher.Tests
 
         public IPublish Service => _factory.CreateChannel();
 
-        /// <summary>Rewrites the sample site's entry with the given text in place of `from` (the service reads the file on every call).</summary>
+        /// <summary>Rewrites the sample site, `to` in place of `from` (the service reads the file on every call).</summary>
         public void ChangeSite(string from, string to)
         {
-            Assert.Contains(from, _originalTargetSites);
-            File.WriteAllText(TargetSitesPath, _originalTargetSites.Replace(from, to));
+            var sites = File.ReadAllText(TargetSitesPath);
+            Assert.Contains(from, sites);
+            File.WriteAllText(TargetSitesPath, sites.Replace(from, to));
+        }
+
+        /// <summary>Gives the sample site another integration element.</summary>
+        public void UseIntegration(string integration)
+        {
+            File.WriteAllText(TargetSitesPath, Regex.Replace(_originalTargetSites, "<integration[^>]*/>", integration));
         }
 
         public void RestoreSite() => File.WriteAllText(TargetSitesPath, _originalTargetSites);
@@ -73,6 +80,9 @@ namespace Renlerio.Services.Publisher.Tests
             stream.Position = 0;
             return stream;
         }
+
+        /// <summary>An address of its own for each test, so that its mails are told from earlier ones.</summary>
+        public static string NewRecipient() => Guid.NewGuid().ToString("N") + "@test.example";
 
         /// <summary>The messages the mail sink received for a recipient, waiting a while for the first.</summary>
         public string[] MailsTo(string recipient, int atLeast = 1)
