@@ -27,11 +27,11 @@ build() {
 # start_services RUN_DIR: MariaDB with the schema, the mail sink, and the site under fastcgi-mono-server4 behind nginx.
 start_services() {
     RUN="$1"; SITE="$RUN/site"
-    mkdir -p "$RUN/Maildir/tmp" "$RUN/Maildir/new" "$RUN/Maildir/cur" "$SITE/App_Data/Configurator/renlerio/bin" "$SITE/bin"
+    mkdir -p "$RUN/Maildir/tmp" "$RUN/Maildir/new" "$RUN/Maildir/cur" "$RUN/Configurator/renlerio/bin" "$SITE/bin" "$SITE/App_Data"
     cp "$ROOT/src/Publish.svc" "$ROOT/src/web.config" "$SITE/"
     cp -r "$ROOT"/src/bin/Release/net48/* "$SITE/bin/"
     cp "$ROOT/src/TargetSites.xml" "$ROOT/stubs/StandInAccounts.xml" "$SITE/App_Data/"
-    [ -f "$SITE/App_Data/Configurator/renlerio/web.config" ] || printf '<?xml version="1.0"?>\n<configuration>\n  <Renlerio>\n    <mscrmIntegratorSettings />\n  </Renlerio>\n</configuration>\n' > "$SITE/App_Data/Configurator/renlerio/web.config"
+    [ -f "$RUN/Configurator/renlerio/web.config" ] || printf '<?xml version="1.0"?>\n<configuration>\n  <Renlerio>\n    <mscrmIntegratorSettings />\n  </Renlerio>\n</configuration>\n' > "$RUN/Configurator/renlerio/web.config"
 
     if [ ! -d "$RUN/db" ]; then
         mariadb-install-db --user=root --datadir="$RUN/db" --auth-root-authentication-method=socket --skip-test-db > "$RUN/db-install.log" 2>&1

@@ -26,7 +26,7 @@ namespace Renlerio.Services.Publisher.Tests
         {
             SitePath = Environment.GetEnvironmentVariable("PUBLISHER_SITE") ?? throw new InvalidOperationException("Run the tests with: ./run.sh test");
             MailDir = Environment.GetEnvironmentVariable("PUBLISHER_MAILDIR");
-            var binding = new BasicHttpBinding { TransferMode = TransferMode.Streamed, MaxReceivedMessageSize = 104857600, SendTimeout = TimeSpan.FromMinutes(5) };
+            var binding = new BasicHttpBinding { TransferMode = TransferMode.Streamed, MaxReceivedMessageSize = 104857600, SendTimeout = TimeSpan.FromMinutes(2) };
             binding.ReaderQuotas.MaxArrayLength = binding.ReaderQuotas.MaxStringContentLength = 104857600;
             _factory = new ChannelFactory<IPublish>(binding, new EndpointAddress(Environment.GetEnvironmentVariable("PUBLISHER_URL")));
             _originalTargetSites = File.ReadAllText(TargetSitesPath);
@@ -40,7 +40,7 @@ namespace Renlerio.Services.Publisher.Tests
 
         public string StandInDataPath => Path.Combine(SitePath, "App_Data", "StandInAccounts.xml");
 
-        public string ConfiguratorRoot => Path.Combine(SitePath, "App_Data", "Configurator");
+        public string ConfiguratorRoot => Path.Combine(SitePath, "..", "Configurator");
 
         public IPublish Service => _factory.CreateChannel();
 
