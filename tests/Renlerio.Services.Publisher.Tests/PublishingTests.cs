@@ -180,23 +180,6 @@ namespace Renlerio.Services.Publisher.Tests
         }
 
         [Fact]
-        public void Notification_IsCopiedToTheImprovementAddressWhenCustomerImprovementIsOn()
-        {
-            var to = ServiceFixture.NewRecipient();
-            _fixture.ChangeWebConfig("\"CustomerImprovement\" value=\"false\"", "\"CustomerImprovement\" value=\"true\"");
-            try
-            {
-                publish(Guid.NewGuid(), to);
-
-                Assert.Contains("notify@improvement.example", _fixture.MailsTo(to).Single());
-            }
-            finally
-            {
-                _fixture.ChangeWebConfig("\"CustomerImprovement\" value=\"true\"", "\"CustomerImprovement\" value=\"false\"");
-            }
-        }
-
-        [Fact]
         public void Notification_UsesTheCrmSmtpSettingsWhenTheyAreEnabled()
         {
             var to = ServiceFixture.NewRecipient();

@@ -58,16 +58,6 @@ namespace Renlerio.Services.Publisher.Tests
             File.WriteAllText(TargetSitesPath, Regex.Replace(_originalTargetSites, "<integration[^>]*/>", integration));
         }
 
-        /// <summary>Rewrites the site's web.config, `to` in place of `from`, and waits while the host restarts the service.</summary>
-        public void ChangeWebConfig(string from, string to)
-        {
-            var path = Path.Combine(SitePath, "web.config");
-            var config = File.ReadAllText(path);
-            Assert.Contains(from, config);
-            File.WriteAllText(path, config.Replace(from, to));
-            Thread.Sleep(5000);
-        }
-
         public void RestoreSite() => File.WriteAllText(TargetSitesPath, _originalTargetSites);
 
         public static T As<T>(T parameters, string user, string password) where T : ParametersBase

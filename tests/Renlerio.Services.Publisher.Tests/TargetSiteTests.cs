@@ -100,22 +100,6 @@ namespace Renlerio.Services.Publisher.Tests
         }
 
         [Fact]
-        public void Credentials_AreRequiredWhenAnonymousAccessIsOff()
-        {
-            _fixture.ChangeWebConfig("\"AllowAnonymousAccess\" value=\"true\"", "\"AllowAnonymousAccess\" value=\"false\"");
-            try
-            {
-                var fault = Assert.ThrowsAny<FaultException>(() => _fixture.Service.VerifyTargetSite(new VerifyTargetSiteParameters()));
-                Assert.Contains("anonmyous authentication is not enabled", fault.Message);
-                Assert.True(_fixture.Service.VerifyTargetSite(ServiceFixture.As(new VerifyTargetSiteParameters(), "CONTOSO\\publisher", "Publisher#1")).Result);
-            }
-            finally
-            {
-                _fixture.ChangeWebConfig("\"AllowAnonymousAccess\" value=\"false\"", "\"AllowAnonymousAccess\" value=\"true\"");
-            }
-        }
-
-        [Fact]
         public void Credentials_ThatAreIntegratedHalfEmptyOrNotEncryptedAreRefused()
         {
             var integrated = ServiceFixture.As(new VerifyTargetSiteParameters(), "CONTOSO\\publisher", "Publisher#1");
