@@ -126,7 +126,7 @@ namespace Renlerio.Publisher.Client
 
         private static void print(object value, string indent)
         {
-            if (value == null || value is string || value.GetType().IsPrimitive || value is Guid || value is DateTime || value is Enum || value is Stream)
+            if (value == null || value is string || value.GetType().IsPrimitive || value is Guid || value is DateTime || value is Enum)
             {
                 Console.WriteLine(value);
                 return;

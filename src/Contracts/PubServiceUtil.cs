@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.RegularExpressions;
 
 namespace Renlerio.Services.Publisher.Contracts
 {
@@ -71,9 +70,8 @@ namespace Renlerio.Services.Publisher.Contracts
                 string patternDir, patternName;
                 splitPath(pattern, out patternDir, out patternName);
 
-                var regex = "^" + Regex.Escape(patternName).Replace(@"\*", ".*").Replace(@"\?", ".") + "$";
                 return string.Equals(dir, patternDir, StringComparison.OrdinalIgnoreCase) &&
-                       Regex.IsMatch(name, regex, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+                       name.EndsWith(patternName.TrimStart('*'), StringComparison.OrdinalIgnoreCase);
             });
         }
 
