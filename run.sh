@@ -43,38 +43,44 @@ start_services() {
     /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:$SMTP_PORT -c aiosmtpd.handlers.Mailbox "$RUN/Maildir" > "$RUN/smtp.log" 2>&1 &
     echo $! > "$RUN/smtp.pid"
 
-    fastcgi-mono-server4 /applications=/:"$SITE/" /socket=tcp:127.0.0.1:$FCGI_PORT /logfile="$RUN/fastcgi.log" > "$RUN/fastcgi.out" 2>&1 &
-    echo $! > "$RUN/fastcgi.pid"
-    cat > "$RUN/nginx.conf" <<CONF
-pid $RUN/nginx.pid;
-error_log $RUN/nginx-error.log;
+    serve "$SITE" "" $HTTP_PORT $FCGI_PORT
+}
+
+# serve SITE SUFFIX HTTP_PORT FCGI_PORT: SITE under its own fastcgi-mono-server4 behind its own nginx (pid files
+# fastcgi$SUFFIX.pid, nginx$SUFFIX.pid); sets URL once the service answers.
+serve() {
+    local site="$1" sfx="$2"
+    fastcgi-mono-server4 /applications=/:"$site/" /socket=tcp:127.0.0.1:$4 /logfile="$RUN/fastcgi$sfx.log" > "$RUN/fastcgi$sfx.out" 2>&1 &
+    echo $! > "$RUN/fastcgi$sfx.pid"
+    cat > "$RUN/nginx$sfx.conf" <<CONF
+pid $RUN/nginx$sfx.pid;
+error_log $RUN/nginx-error$sfx.log;
 events {}
 http {
     access_log off;
     client_max_body_size 200m;
-    client_body_temp_path $RUN/nginx-body;
+    client_body_temp_path $RUN/nginx-body$sfx;
     server {
-        listen 127.0.0.1:$HTTP_PORT;
-        root $SITE;
+        listen 127.0.0.1:$3;
+        root $site;
         location / {
             include /etc/nginx/fastcgi_params;
             fastcgi_param PATH_INFO "";
             fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
-            fastcgi_pass 127.0.0.1:$FCGI_PORT;
+            fastcgi_pass 127.0.0.1:$4;
             fastcgi_read_timeout 600s;
         }
     }
 }
 CONF
-    nginx -c "$RUN/nginx.conf" -p "$RUN"
-    URL="http://127.0.0.1:$HTTP_PORT/Publish.svc"
+    nginx -c "$RUN/nginx$sfx.conf" -p "$RUN"
+    URL="http://127.0.0.1:$3/Publish.svc"
     for _ in $(seq 120); do curl -s -o /dev/null "$URL" && break; sleep 1; done
 }
 
 stop_services() {
     RUN="$1"
-    [ -f "$RUN/nginx.pid" ] && kill "$(cat "$RUN/nginx.pid")" 2>/dev/null || true
-    for p in fastcgi smtp mysql; do [ -f "$RUN/$p.pid" ] && kill "$(cat "$RUN/$p.pid")" 2>/dev/null || true; done
+    for p in nginx nginx-strict fastcgi fastcgi-strict smtp mysql; do [ -f "$RUN/$p.pid" ] && kill "$(cat "$RUN/$p.pid")" 2>/dev/null || true; done
     pkill -f "fastcgi-mono-server4.exe.*$RUN" 2>/dev/null || true
     sleep 2
 }
@@ -85,7 +91,13 @@ case "${1:-}" in
         RUN="$ROOT/.run/test"; rm -rf "$RUN"
         trap 'stop_services "$RUN"' EXIT
         start_services "$RUN"
-        PUBLISHER_URL="$URL" PUBLISHER_SITE="$SITE" PUBLISHER_MAILDIR="$RUN/Maildir" \
+        MAIN_URL="$URL"
+        # The same site with AllowAnonymousAccess off and CustomerImprovement on: rewriting a served web.config restarts the app.
+        cp -r "$SITE" "$RUN/site-strict"
+        sed -i -e 's/"AllowAnonymousAccess" value="true"/"AllowAnonymousAccess" value="false"/' \
+            -e 's/"CustomerImprovement" value="false"/"CustomerImprovement" value="true"/' "$RUN/site-strict/web.config"
+        serve "$RUN/site-strict" -strict $((HTTP_PORT + 1)) $((FCGI_PORT + 1))
+        PUBLISHER_URL="$MAIN_URL" PUBLISHER_STRICT_URL="$URL" PUBLISHER_SITE="$SITE" PUBLISHER_MAILDIR="$RUN/Maildir" \
             mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
             "$ROOT/tests/Renlerio.Services.Publisher.Tests/bin/Release/net48/Renlerio.Services.Publisher.Tests.dll" -noshadow
         ;;

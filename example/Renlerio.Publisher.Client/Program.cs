@@ -23,7 +23,26 @@ namespace Renlerio.Publisher.Client
             "  UploadFile PATH LOCALFILE EXTENSIONS(.js;.css) | GetAvailableFiles [--delete]\n" +
             "  DownloadFiles OUTDIR SUBPATH/NAME... | DeleteFiles SUBPATH/NAME... | UploadFiles SUBPATH/NAME=LOCALFILE...";
 
+        /// <summary>Too few arguments: the usage, exit 2. No service at the URL: one line, exit 1.</summary>
         private static int Main(string[] args)
+        {
+            try
+            {
+                return run(args);
+            }
+            catch (IndexOutOfRangeException)
+            {
+                Console.Error.WriteLine(Usage);
+                return 2;
+            }
+            catch (CommunicationException ex)
+            {
+                Console.Error.WriteLine("ERROR: " + ex.GetBaseException().Message);
+                return 1;
+            }
+        }
+
+        private static int run(string[] args)
         {
             var flags = new HashSet<string>(args.Where(a => a.StartsWith("--") && a != "--user" && a != "--password"));
             var positional = new List<string>();

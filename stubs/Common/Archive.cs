@@ -24,21 +24,7 @@ namespace Renlerio.Common.Archive
         /// <summary>Extracts every entry under folder, keeping the archive's sub-folders.</summary>
         public void ExtractAll(string folder)
         {
-            foreach (ZipEntry entry in _zip)
-            {
-                var target = Path.Combine(folder, entry.Name);
-                if (entry.IsDirectory)
-                {
-                    Directory.CreateDirectory(target);
-                    continue;
-                }
-                if (!entry.IsFile)
-                    continue;
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                using (var input = _zip.GetInputStream(entry))
-                using (var output = File.Create(target))
-                    input.CopyTo(output);
-            }
+            new FastZip().ExtractZip(ArchivePath, folder, null);
         }
 
         public void Close()

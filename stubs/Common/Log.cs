@@ -108,7 +108,7 @@ namespace Renlerio.Common.Utility
         {
             var entries = new List<DatabaseLogEntryInfo>();
             using (var connection = new MySqlConnection(options.ConnectionString))
-            using (var cmd = new MySqlCommand("SELECT EntryName, Date, MessageXml FROM Log ORDER BY Id LIMIT @Limit OFFSET @Offset", connection))
+            using (var cmd = new MySqlCommand("SELECT EntryName, Date, MessageXml FROM Log ORDER BY Id DESC LIMIT @Limit OFFSET @Offset", connection))
             {
                 cmd.Parameters.AddWithValue("@Limit", options.PageSize);
                 cmd.Parameters.AddWithValue("@Offset", options.PageIndex * options.PageSize);

@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using Renlerio.Common.DataAccess;
 using Renlerio.MPC.Common.Integration;
+using Renlerio.MPC.Common.Integration.MSCrm;
 
 namespace Renlerio.MPC.Utilities.Publish.Support
 {
@@ -161,12 +162,23 @@ namespace Renlerio.MPC.Utilities.Publish.Support
             var creds = targetSite.CopyDatabaseCredentials();
             try
             {
+                if (string.Equals(creds.Database, "Renlerio_CONFIG", StringComparison.OrdinalIgnoreCase))
+                    creds = mapped(creds, (targetSite.Integration as MSCrmIntegration)?.OrganizationName);
                 return work(creds) ? OrchestratorResult.Success : OrchestratorResult.Cancelled;
             }
             catch (DbException ex)
             {
                 throw new PublishException("Database '" + creds.Database + "' on '" + creds.Server + "': " + ex.Message, ex);
             }
+        }
+
+        /// <summary>The database that Renlerio_CONFIG maps the CRM organisation to, with its DbAdminUser account.</summary>
+        private static DatabaseCredentials mapped(DatabaseCredentials config, string organization)
+        {
+            var row = query(config, "SELECT m.ServerName, m.DatabaseName, c.UserName, c.Password FROM DatabaseMap m JOIN ConnectionInfo c ON c.DatabaseMapID = m.DatabaseMapID " +
+                "WHERE m.AssociationID = @p0 AND c.Role = 'DbAdminUser'", organization).SingleOrDefault()
+                ?? throw new PublishException("No database is mapped to the CRM organisation '" + organization + "' in '" + config.Database + "'.");
+            return new DatabaseCredentials((string)row[0], (string)row[1], (string)row[2], row[3] as string);
         }
 
         /// <summary>Raises a feedback event; false when a handler cancelled.</summary>

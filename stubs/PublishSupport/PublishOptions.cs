@@ -9,13 +9,13 @@ namespace Renlerio.MPC.Utilities.Publish.Support
 {
     public enum PurgeOption { NoPurge, AllPurge }
 
-    public enum CompileOption { NoCompile, Compile }
+    public enum CompileOption { NoCompile }
 
     public enum PreCompileOption { None, ValidateImages }
 
-    public enum StageOption { NoStage, Stage }
+    public enum StageOption { NoStage }
 
-    public enum Verbosity { Minimal, Normal, Detailed }
+    public enum Verbosity { Normal }
 
     [Flags]
     public enum PublishInclude { None = 0, Tables = 1, Images = 2, Compositions = 4, Templates = 8, AuthTables = 16 }

@@ -61,6 +61,7 @@ namespace Renlerio.Services.Publisher.Tests
             var mail = _fixture.MailsTo(to).Single();
             Assert.Contains("Subject: SUCCESS: Renlerio Publisher PUBLISH execution results - Sample", mail);
             Assert.Contains($"To: {to}\n", mail.Replace("\r", ""));
+            Assert.DoesNotContain("notify@improvement.example", mail);
         }
 
         [Fact]
@@ -170,13 +171,36 @@ namespace Renlerio.Services.Publisher.Tests
         }
 
         [Fact]
-        public void GetPublishedInfo_MapsTheCrmOrganizationThroughTheConfigDatabase()
+        public void GetPublishedInfoAndPublishing_MapTheCrmOrganizationThroughTheConfigDatabase()
         {
+            var to = ServiceFixture.NewRecipient();
+            var id = Guid.NewGuid();
             _fixture.ChangeSite("database=\"renlerio_sample\"", "database=\"Renlerio_CONFIG\"");
             Assert.Equal("renlerio_sample", _fixture.Service.GetPublishedInfo(new GetPublishedInfoParameters()).DatabaseName);
+            Assert.Equal(PublishStatus.Success, publish(id, to).PublishStatus);
+            Assert.NotNull(published(id));
 
             _fixture.ChangeSite("OrganizationName=\"SampleOrg\"", "OrganizationName=\"NoSuchOrg\"");
             Assert.Contains("NoSuchOrg", Assert.ThrowsAny<FaultException>(() => _fixture.Service.GetPublishedInfo(new GetPublishedInfoParameters())).Message);
+            var failed = publish(Guid.NewGuid(), to);
+            Assert.Equal(PublishStatus.Error, failed.PublishStatus);
+            Assert.Contains("NoSuchOrg", failed.Message);
+        }
+
+        [Fact]
+        public void Notification_IsCopiedToTheImprovementAddressWhenCustomerImprovementIsOn()
+        {
+            var to = ServiceFixture.NewRecipient();
+            var result = _fixture.StrictService.PublishSynchronous(ServiceFixture.As(new PublishParameters
+            {
+                PublishArchive = ServiceFixture.Archive(manifest(Guid.NewGuid()), "tables/items.xml", "templates/t.xml"),
+                NotificationRecipients = new[] { to }
+            }, "CONTOSO\\publisher", "Publisher#1"));
+
+            Assert.Equal(PublishStatus.Success, result.PublishStatus);
+            var rcptTo = _fixture.MailsTo(to).Single().Split('\n').Single(line => line.StartsWith("X-RcptTo:"));
+            Assert.Contains(to, rcptTo);
+            Assert.Contains("notify@improvement.example", rcptTo);
         }
 
         [Fact]

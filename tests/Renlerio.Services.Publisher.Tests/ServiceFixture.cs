@@ -20,6 +20,7 @@ namespace Renlerio.Services.Publisher.Tests
     public sealed class ServiceFixture : IDisposable
     {
         private readonly ChannelFactory<IPublish> _factory;
+        private readonly ChannelFactory<IPublish> _strictFactory;
         private readonly string _originalTargetSites;
 
         public ServiceFixture()
@@ -29,6 +30,7 @@ namespace Renlerio.Services.Publisher.Tests
             var binding = new BasicHttpBinding { TransferMode = TransferMode.Streamed, MaxReceivedMessageSize = 104857600, SendTimeout = TimeSpan.FromMinutes(2) };
             binding.ReaderQuotas.MaxArrayLength = binding.ReaderQuotas.MaxStringContentLength = 104857600;
             _factory = new ChannelFactory<IPublish>(binding, new EndpointAddress(Environment.GetEnvironmentVariable("PUBLISHER_URL")));
+            _strictFactory = new ChannelFactory<IPublish>(binding, new EndpointAddress(Environment.GetEnvironmentVariable("PUBLISHER_STRICT_URL")));
             _originalTargetSites = File.ReadAllText(TargetSitesPath);
         }
 
@@ -43,6 +45,9 @@ namespace Renlerio.Services.Publisher.Tests
         public string ConfiguratorRoot => Path.Combine(SitePath, "..", "Configurator");
 
         public IPublish Service => _factory.CreateChannel();
+
+        /// <summary>The same site served with AllowAnonymousAccess false and CustomerImprovement true.</summary>
+        public IPublish StrictService => _strictFactory.CreateChannel();
 
         /// <summary>Rewrites the sample site, `to` in place of `from` (the service reads the file on every call).</summary>
         public void ChangeSite(string from, string to)
@@ -102,6 +107,7 @@ namespace Renlerio.Services.Publisher.Tests
         {
             RestoreSite();
             _factory.Abort();
+            _strictFactory.Abort();
         }
     }
 

@@ -100,6 +100,14 @@ namespace Renlerio.Services.Publisher.Tests
         }
 
         [Fact]
+        public void Credentials_AreRequiredWhenAnonymousAccessIsOff()
+        {
+            var fault = Assert.ThrowsAny<FaultException>(() => _fixture.StrictService.VerifyTargetSite(new VerifyTargetSiteParameters()));
+            Assert.Contains("No credentials provided", fault.Message);
+            Assert.True(_fixture.StrictService.VerifyTargetSite(ServiceFixture.As(new VerifyTargetSiteParameters(), "CONTOSO\\publisher", "Publisher#1")).Result);
+        }
+
+        [Fact]
         public void Credentials_ThatAreIntegratedHalfEmptyOrNotEncryptedAreRefused()
         {
             var integrated = ServiceFixture.As(new VerifyTargetSiteParameters(), "CONTOSO\\publisher", "Publisher#1");
