@@ -80,6 +80,11 @@ namespace Renlerio.Services.Publisher
                     run("Publish", (Orchestrator)orch, (Func<OrchestratorResult>)(() => orch.Publish(targetSite, options)));
                 }
             }
+            catch (Exception ex)
+            {
+                this.reportError(ex.Message);
+                throw;
+            }
             finally
             {
                 this._writer.Flush();

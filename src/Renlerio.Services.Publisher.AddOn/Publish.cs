@@ -159,10 +159,9 @@ namespace Renlerio.Services.Publisher
             try
             {
                 var qi = default(PubQueue.QueueItemBase);
-                publishImpl(parameters, out qi);
-
                 lock (_syncObj)
                 {
+                    publishImpl(parameters, out qi);
                     _synchronousQueue.Add(qi, null);
                 }
 
@@ -220,10 +219,9 @@ namespace Renlerio.Services.Publisher
             try
             {
                 var qi = default(PubQueue.QueueItemBase);
-                unPublishImpl(parameters, out qi);
-
                 lock (_syncObj)
                 {
+                    unPublishImpl(parameters, out qi);
                     _synchronousQueue.Add(qi, null);
                 }
 

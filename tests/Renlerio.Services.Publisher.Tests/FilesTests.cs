@@ -54,7 +54,7 @@ namespace Renlerio.Services.Publisher.Tests
         }
 
         [Fact]
-        public void SaveConfig_WritesTheConfigAndCopiesTheCrmFederationSettings_AndGetConfigsReadsItBack()
+        public void SaveConfig_WritesTheConfigAndCopiesTheCrmFederationSettings_AndGetConfigsReadsItBack_ButNoOtherFile()
         {
             var federation = configurator("experlogix.federation/web.config");
             Directory.CreateDirectory(Path.GetDirectoryName(federation));
@@ -68,10 +68,12 @@ namespace Renlerio.Services.Publisher.Tests
             var copied = File.ReadAllText(federation);
             Assert.Contains("<auth_userName>svc</auth_userName>", copied);
             Assert.Contains("<auth_domain>CONTOSO</auth_domain>", copied);
+            Assert.ThrowsAny<FaultException>(() => _fixture.Service.SaveConfig(new SaveConfigParameters { Config = new ConfigInfo { Name = "../escaped.config", Contents = contents } }));
+            Assert.False(File.Exists(configurator("escaped.config")));
         }
 
         [Fact]
-        public void GetDirectoryEntry_AnswersTheFilteredTree_NoEntryForAMissingFolder_AndRefusesMissingFilters()
+        public void GetDirectoryEntry_AnswersTheFilteredTree_NoEntryForAMissingFolder_AndRefusesMissingFiltersAndOutsideFolders()
         {
             var bin = configurator("renlerio/bin");
             Directory.CreateDirectory(Path.Combine(bin, "sub"));
@@ -86,6 +88,7 @@ namespace Renlerio.Services.Publisher.Tests
             Assert.Equal(5, entry.DirectoryEntries.Single(e => e.Name == "a.dll").FileSize);
             Assert.Null(_fixture.Service.GetDirectoryEntry(new GetDirectoryEntryParameters { RootDirectory = "missing", Filters = filters }).DirectoryEntry);
             Assert.ThrowsAny<FaultException>(() => _fixture.Service.GetDirectoryEntry(new GetDirectoryEntryParameters { RootDirectory = "bin" }));
+            Assert.ThrowsAny<FaultException>(() => _fixture.Service.GetDirectoryEntry(new GetDirectoryEntryParameters { RootDirectory = "../..", Filters = filters }));
         }
 
         [Fact]
@@ -103,7 +106,7 @@ namespace Renlerio.Services.Publisher.Tests
         }
 
         [Fact]
-        public void UploadFile_WritesAFileWithAnAllowedExtension_AndRefusesOthersAndEmptyFiles()
+        public void UploadFile_WritesAFileWithAnAllowedExtensionInAnyCase_AndRefusesOthersAndEmptyFiles()
         {
             var path = configurator("uploaded.js");
             var js = new UploadFileParameters { FileInfo = new NewFileInfo { File = path, Contents = new byte[] { 1, 2 }, Extensions = new[] { ".css;.js" } } };
@@ -111,6 +114,8 @@ namespace Renlerio.Services.Publisher.Tests
             _fixture.Service.UploadFile(js);
 
             Assert.Equal(new byte[] { 1, 2 }, File.ReadAllBytes(path));
+            _fixture.Service.UploadFile(new UploadFileParameters { FileInfo = new NewFileInfo { File = configurator("UPPER.JS"), Contents = new byte[] { 3 }, Extensions = new[] { "css;js" } } });
+            Assert.True(File.Exists(configurator("UPPER.JS")));
             js.FileInfo.File = configurator("uploaded.exe");
             Assert.Contains("verify parameters", Assert.ThrowsAny<FaultException>(() => _fixture.Service.UploadFile(js)).Message);
             js.FileInfo.Contents = new byte[0];

@@ -91,9 +91,12 @@ namespace Renlerio.Services.Publisher.Tests
         }
 
         [Fact]
-        public void PublishSynchronous_ReportsAnEngineExceptionAsAnError()
+        public void PublishSynchronous_ReportsAnEngineExceptionOrABadManifestAsAnError()
         {
             var to = ServiceFixture.NewRecipient();
+            var noId = _fixture.Service.PublishSynchronous(new PublishParameters { PublishArchive = ServiceFixture.Archive("<publishManifest name='No id'/>"), NotificationRecipients = new[] { to } });
+            Assert.Equal(PublishStatus.Failed, noId.PublishStatus);
+            Assert.Contains("Subject: ERROR:", _fixture.MailsTo(to).Single());
             _fixture.ChangeSite("databaseServer=\"127.0.0.1,13306\"", "databaseServer=\"127.0.0.1,1\"");
 
             var result = publish(Guid.NewGuid(), to);

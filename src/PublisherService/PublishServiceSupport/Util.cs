@@ -258,6 +258,8 @@ namespace Renlerio.Services.Publisher
         #region SaveConfigFile
         internal static void SaveConfig(string webPath, SaveConfigParameters parameters)
         {
+            if (!isAllowedConfigFile(parameters.Config.Name))
+                throw new ArgumentException("Invalid config file name: " + parameters.Config.Name);
             var configPath = Path.Combine(webPath, parameters.Config.Name);
             File.WriteAllText(configPath, parameters.Config.Contents);
             updateFederationWebConfig(webPath, configPath);
@@ -332,7 +334,10 @@ namespace Renlerio.Services.Publisher
                       return Path.Combine(Directory.GetParent(webPath).ToString(), rootDirectory);
                 return Path.Combine(webPath, rootDirectory);
             }
-            return Path.Combine(webPath, rootDirectory);
+            var path = Path.GetFullPath(Path.Combine(webPath, rootDirectory));
+            if (!(path + Path.DirectorySeparatorChar).StartsWith(Path.GetFullPath(webPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                throw new ArgumentException("RootDirectory parameter must name a folder inside the configurator folder.");
+            return path;
         }
 
         private static DirectoryEntry[] getEntries(DirectoryInfo subDirs, Dictionary<string, string> filters)
@@ -367,7 +372,7 @@ namespace Renlerio.Services.Publisher
         internal static bool ValidateFile(UploadFileParameters parameters)
         {
             var cnt = parameters.FileInfo.Extensions.SelectMany(exts => exts.Split(';'))
-                .Count(ext => ext.Substring(ext.LastIndexOf(".", StringComparison.OrdinalIgnoreCase)).ToLower() == Path.GetExtension(parameters.FileInfo.File));
+                .Count(ext => string.Equals("." + ext.Substring(ext.LastIndexOf(".", StringComparison.OrdinalIgnoreCase) + 1), Path.GetExtension(parameters.FileInfo.File), StringComparison.OrdinalIgnoreCase));
             return cnt != 0;
         }
         #endregion ValidateFile
