@@ -11,7 +11,6 @@ namespace Renlerio.Services.Publisher
     using Renlerio.MPC.Utilities.Publish.Support.Configuration;
     using System;
     using System.Collections.Generic;
-    using System.ComponentModel;
     using System.Configuration;
     using System.IO;
     using System.Net;
@@ -34,7 +33,7 @@ namespace Renlerio.Services.Publisher
             this._failOnError = true;
             this._writer = new StringWriter(new StringBuilder());
             this._writer.WriteLine("Publisher Results");
-            this._writer.WriteLine("---------------------------------------------------");
+            this._writer.WriteLine(SEPARATOR);
             Console.SetOut(this._writer);
         }
 
@@ -47,21 +46,21 @@ namespace Renlerio.Services.Publisher
             {
                 using (var directoryProvisioner = new DirectoryProvisioner())
                 {
-                    StagedDataSource stagedDataSource = new StagedDataSource(PublishWorker.extractArchiveToTempFolder(publishArchive, directoryProvisioner));
+                    StagedDataSource stagedDataSource = new StagedDataSource(extractArchiveToTempFolder(publishArchive, directoryProvisioner));
                     string publishManifestPath = Path.Combine(stagedDataSource.SourcePath, "PublishManifest.xml");
                     PublishManifest publishManifest = PublishManifest.LoadFromFile(publishManifestPath);
-                    PublishOptions options = new PublishOptions((DataSourceBase)stagedDataSource)
+                    PublishOptions options = new PublishOptions(stagedDataSource)
                     {
                         PurgeOption = purge ? PurgeOption.AllPurge : PurgeOption.NoPurge,
                         CompileOption = CompileOption.NoCompile,
                         UpdateServerDbRef = false,
                         Verbosity = Verbosity.Normal,
                         DisplayCoercedData = true,
-                        PublishInclude = PublishWorker.getIncludeOptions(publishManifest, publishManifestPath),
+                        PublishInclude = getIncludeOptions(publishManifest, publishManifestPath),
                         ExcludePublishOptions = publishManifest.ExcludePublishOptions,
                         SelectivePublishOptions = publishManifest.SelectivePublishOptions
                     };
-                    IEnumerable<PublishSelectiveType> publishTypes = ((PublishIdsOptions<PublishSelectiveType>)options.SelectivePublishOptions)?.GetPublishTypes();
+                    IEnumerable<PublishSelectiveType> publishTypes = options.SelectivePublishOptions?.GetPublishTypes();
                     if (publishTypes != null)
                     {
                         foreach (PublishSelectiveType type in publishTypes)
@@ -77,7 +76,7 @@ namespace Renlerio.Services.Publisher
                     StringBuilder preamble = getPreamble("PUBLISH", targetSite, options);
                     this._writer.WriteLine(preamble.ToString());
                     Orchestrator orch = new Orchestrator();
-                    run("Publish", (Orchestrator)orch, (Func<OrchestratorResult>)(() => orch.Publish(targetSite, options)));
+                    run("Publish", orch, () => orch.Publish(targetSite, options));
                 }
             }
             catch (Exception ex)
@@ -88,11 +87,11 @@ namespace Renlerio.Services.Publisher
             finally
             {
                 this._writer.Flush();
-                string str = this._writer.ToString();
+                string output = this._writer.ToString();
                 string status = this.error ? "ERROR" : (this.cancelled ? "CANCELLED" : "SUCCESS");
                 publishResult.SetPublishStatusFromString(status);
-                publishResult.Message = str;
-                notificationWorker.Notify("PUBLISH", targetSite, status, str);
+                publishResult.Message = output;
+                notificationWorker.Notify("PUBLISH", targetSite, status, output);
             }
 
             return publishResult;
@@ -105,8 +104,8 @@ namespace Renlerio.Services.Publisher
 
             try
             {
-                GuidDataSource point= new GuidDataSource(publishSetId);
-                PublishOptions options = new PublishOptions((DataSourceBase)point)
+                GuidDataSource dataSource = new GuidDataSource(publishSetId);
+                PublishOptions options = new PublishOptions(dataSource)
                 {
                     PurgeOption = purgeAll ? PurgeOption.AllPurge : PurgeOption.NoPurge,
                     Verbosity = Verbosity.Normal
@@ -114,16 +113,16 @@ namespace Renlerio.Services.Publisher
                 StringBuilder preamble = getPreamble("UNPUBLISH", targetSite, options);
                 this._writer.WriteLine(preamble.ToString());
                 Orchestrator orch = new Orchestrator();
-                run("Unpublish", (Orchestrator)orch, (Func<OrchestratorResult>)(() => orch.Unpublish(targetSite, options)));
+                run("Unpublish", orch, () => orch.Unpublish(targetSite, options));
             }
             finally
             {
                 this._writer.Flush();
-                string str = this._writer.ToString();
+                string output = this._writer.ToString();
                 string status = this.error ? "ERROR" : (this.cancelled ? "CANCELLED" : "SUCCESS");
                 publishResult.SetPublishStatusFromString(status);
-                publishResult.Message = str;
-                notificationWorker.Notify("PUBLISH", targetSite, status, str);
+                publishResult.Message = output;
+                notificationWorker.Notify("PUBLISH", targetSite, status, output);
             }
 
             return publishResult;
@@ -133,8 +132,8 @@ namespace Renlerio.Services.Publisher
         {
             try
             {
-                GuidDataSource point = publishSetId != Guid.Empty ? new GuidDataSource(publishSetId) : (GuidDataSource)null;
-                PublishOptions pubOptions = new PublishOptions((DataSourceBase)point)
+                GuidDataSource dataSource = publishSetId != Guid.Empty ? new GuidDataSource(publishSetId) : null;
+                PublishOptions pubOptions = new PublishOptions(dataSource)
                 {
                     Verbosity = Verbosity.Normal
                 };
@@ -142,14 +141,14 @@ namespace Renlerio.Services.Publisher
                 this._writer.WriteLine(preamble.ToString());
                 Orchestrator orch = new Orchestrator();
                 DataMaintOption dataMaintOptions = (compile ? DataMaintOption.Compile : DataMaintOption.NoCompile) | (optimize ? DataMaintOption.Optimize : DataMaintOption.NoOptimize);
-                run("Data Maintenance", (Orchestrator)orch, (Func<OrchestratorResult>)(() => orch.DataMaintenance(targetSite, pubOptions, dataMaintOptions)));
+                run("Data Maintenance", orch, () => orch.DataMaintenance(targetSite, pubOptions, dataMaintOptions));
             }
             finally
             {
                 this._writer.Flush();
-                string str = this._writer.ToString();
+                string output = this._writer.ToString();
                 string status = this.error ? "ERROR" : (this.cancelled ? "CANCELLED" : "SUCCESS");
-                notificationWorker.Notify("DATA MAINTENANCE", targetSite, status, str);
+                notificationWorker.Notify("DATA MAINTENANCE", targetSite, status, output);
             }
         }
 
@@ -177,35 +176,35 @@ namespace Renlerio.Services.Publisher
             if (publishOptions.SourceData != null && publishOptions.SourceData.SourcePath != null)
             {
                 stringBuilder.AppendLine("Data source:                Uploaded publish archive");
-                stringBuilder.AppendLine("Series specification:       " + (publishOptions.SeriesList.IsAllSeries ? "All" : ((PublisherIdListBase)publishOptions.SeriesList).CreateStringList()));
+                stringBuilder.AppendLine("Series specification:       " + (publishOptions.SeriesList.IsAllSeries ? "All" : publishOptions.SeriesList.CreateStringList()));
             }
             if (publishAction != "DATA MAINTENANCE")
             {
                 if (publishOptions.SelectivePublishOptions == null)
                 {
-                    stringBuilder.AppendLine("Include specification:      " + (object)publishOptions.PublishInclude);
+                    stringBuilder.AppendLine("Include specification:      " + publishOptions.PublishInclude);
                     if (publishOptions.ExcludePublishOptions != null)
                     {
-                        stringBuilder.AppendLine("Exclude specification:      " + (object)publishOptions.ExcludePublishOptions);
+                        stringBuilder.AppendLine("Exclude specification:      " + publishOptions.ExcludePublishOptions);
                     }
                 }
                 else
                 {
-                    stringBuilder.AppendLine("Selective specification:    " + (object)publishOptions.SelectivePublishOptions);
+                    stringBuilder.AppendLine("Selective specification:    " + publishOptions.SelectivePublishOptions);
                 }
-                stringBuilder.AppendLine("Purge specification:        " + (object)publishOptions.PurgeOption);
+                stringBuilder.AppendLine("Purge specification:        " + publishOptions.PurgeOption);
                 if (publishAction != "UNPUBLISH")
                 {
-                    stringBuilder.AppendLine("Stage specification:        " + (object)publishOptions.StageOption);
-                    stringBuilder.AppendLine("Batch size:                 " + (object)PublishSupportSettings.BatchSize);
-                    stringBuilder.AppendLine("Compile specification:      " + (object)publishOptions.CompileOption);
-                    stringBuilder.AppendLine("Pre-compile specification:  " + (object)publishOptions.PreCompileOption);
+                    stringBuilder.AppendLine("Stage specification:        " + publishOptions.StageOption);
+                    stringBuilder.AppendLine("Batch size:                 " + PublishSupportSettings.BatchSize);
+                    stringBuilder.AppendLine("Compile specification:      " + publishOptions.CompileOption);
+                    stringBuilder.AppendLine("Pre-compile specification:  " + publishOptions.PreCompileOption);
                     stringBuilder.AppendLine("Update server DB ref:       " + publishOptions.UpdateServerDbRef.ToString());
                     stringBuilder.AppendLine("Display coerced data:       " + publishOptions.DisplayCoercedData.ToString());
                     stringBuilder.AppendLine("Publish empty columns:      " + publishOptions.PublishEmptyColumns.ToString());
                 }
             }
-            stringBuilder.AppendLine("Verbosity specification:    " + (object)publishOptions.Verbosity);
+            stringBuilder.AppendLine("Verbosity specification:    " + publishOptions.Verbosity);
             return stringBuilder;
         }
 
@@ -241,15 +240,15 @@ namespace Renlerio.Services.Publisher
         {
             try
             {
-                string str = dirProv.CreateSubDirectory();
-                publishArchive.ExtractAll(str);
+                string tempFolder = dirProv.CreateSubDirectory();
+                publishArchive.ExtractAll(tempFolder);
                 string archivePath = publishArchive.ArchivePath;
-                File.Copy(archivePath, Path.Combine(str, Path.GetFileName(archivePath) + ".publish"));
-                return str;
+                File.Copy(archivePath, Path.Combine(tempFolder, Path.GetFileName(archivePath) + ".publish"));
+                return tempFolder;
             }
             catch (Exception ex)
             {
-                Common.Utility.Log.WriteException(ex, "Unable to extract publish archive.");
+                Log.WriteException(ex, "Unable to extract publish archive.");
                 throw new InvalidOperationException("Unable to extract publish archive.");
             }
         }
@@ -299,14 +298,14 @@ namespace Renlerio.Services.Publisher
 
         private void run(string activity, Orchestrator orch, Func<OrchestratorResult> fn)
         {
-            orch.OrchestratorFeedback += new EventHandler<PublishEventArgs>(this.feedbackHandler);
+            orch.OrchestratorFeedback += this.feedbackHandler;
             string errorMessage = null;
 
             try
             {
-                PublishWorker.writeOutputHeader();
+                writeOutputHeader();
                 this._startTimestamp = DateTime.Now.Ticks;
-                OrchestratorResult orchestratorResult = fn.Invoke();
+                OrchestratorResult orchestratorResult = fn();
                 Console.WriteLine(orchestratorResult == OrchestratorResult.Success ? "Operation completed." : "Operation interrupted.");
             }
             catch (ConfigurationErrorsException ex)
@@ -325,7 +324,7 @@ namespace Renlerio.Services.Publisher
             {
                 if (errorMessage != null)
                     this.reportError(errorMessage);
-                orch.OrchestratorFeedback -= new EventHandler<PublishEventArgs>(this.feedbackHandler);
+                orch.OrchestratorFeedback -= this.feedbackHandler;
                 logAndNotify(activity, errorMessage);
             }
         }
@@ -339,8 +338,8 @@ namespace Renlerio.Services.Publisher
         {
             if (PublishEventType.ProcessError == e.EventType)
             {
-                Console.WriteLine("{0,-17} {1,9} ERROR: {2}", (object)e.SourcePublisher, (object)this.getTimeDiff(), (object)e.Exception.Message);
-                Console.WriteLine("{0,-17} {1,9} {2}", (object)e.SourcePublisher, (object)this.getTimeDiff(), (object)e.Message);
+                Console.WriteLine("{0,-17} {1,9} ERROR: {2}", e.SourcePublisher, this.getTimeDiff(), e.Exception.Message);
+                Console.WriteLine("{0,-17} {1,9} {2}", e.SourcePublisher, this.getTimeDiff(), e.Message);
                 if (this._failOnError)
                 {
                     this.cancelled = true;
@@ -348,13 +347,13 @@ namespace Renlerio.Services.Publisher
             }
             else if (!(PublishEventType.ProcessSuccess == e.EventType) && !(PublishEventType.ProcessSkipped == e.EventType))
             {
-                Console.WriteLine("{0,-17} {1,9} {2}", (object)e.SourcePublisher, (object)this.getTimeDiff(), (object)e.Message);
+                Console.WriteLine("{0,-17} {1,9} {2}", e.SourcePublisher, this.getTimeDiff(), e.Message);
             }
 
             if (!this.cancelled)
                 return;
-            Console.WriteLine("{0,-17} {1,9} CANCELLING", (object)e.SourcePublisher, (object)this.getTimeDiff());
-            ((CancelEventArgs)e).Cancel = true;
+            Console.WriteLine("{0,-17} {1,9} CANCELLING", e.SourcePublisher, this.getTimeDiff());
+            e.Cancel = true;
         }
 
         private static string getElapsedTimeString(TimeSpan ts)
@@ -369,30 +368,30 @@ namespace Renlerio.Services.Publisher
             {
                 stringBuilder.Append(ts.Minutes.ToString() + " minutes ");
             }
-            stringBuilder.AppendFormat("{0}.{1:000} seconds", (object)ts.Seconds, (object)ts.Milliseconds);
+            stringBuilder.AppendFormat("{0}.{1:000} seconds", ts.Seconds, ts.Milliseconds);
             return stringBuilder.ToString();
         }
 
         private long getTimeDiff()
         {
-            return (DateTime.Now.Ticks - this._startTimestamp) / 10000L;
+            return (DateTime.Now.Ticks - this._startTimestamp) / TimeSpan.TicksPerMillisecond;
         }
 
         private void reportError(string message)
         {
             Console.WriteLine(message);
-            Common.Utility.Log.WriteError(message);
+            Log.WriteError(message);
             this.error = true;
         }
 
         private void logAndNotify(string activity, string errorMessage)
         {
-            DateTime dateTime1 = new DateTime(this._startTimestamp);
+            DateTime started = new DateTime(this._startTimestamp);
             DateTime now = DateTime.Now;
             Console.WriteLine(SEPARATOR);
-            Console.WriteLine(string.Format("Started:                    {0}", (object)dateTime1));
-            Console.WriteLine(string.Format("Ended:                      {0}", (object)now));
-            Console.WriteLine(string.Format("Elapsed:                    {0}", (object)PublishWorker.getElapsedTimeString(now - dateTime1)));
+            Console.WriteLine(string.Format("Started:                    {0}", started));
+            Console.WriteLine(string.Format("Ended:                      {0}", now));
+            Console.WriteLine(string.Format("Elapsed:                    {0}", getElapsedTimeString(now - started)));
             if (errorMessage != null)
             {
                 Console.WriteLine();
