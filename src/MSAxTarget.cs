@@ -46,7 +46,7 @@ namespace Renlerio.Services.Publisher
 						this._axIdentifier.ServiceCredential = credentials;
 
 						var executionContext = new WebIntegratorExecutionContext();
-						var warehouses = AxProxiesManager.GetEntities(new DynamicServiceContext(null, executionContext, this._axIdentifier, new Ax7DataBridge()), MSAxConfigurableType.Company);
+						AxProxiesManager.GetEntities(new DynamicServiceContext(null, executionContext, this._axIdentifier, new Ax7DataBridge()), MSAxConfigurableType.Company);
 						break;
 					}
 				}
@@ -61,17 +61,17 @@ namespace Renlerio.Services.Publisher
 		{
 			get
 			{
-				var mscrm = this._targetSite.Integration as MSAxIntegration;
+				var msax = this._targetSite.Integration as MSAxIntegration;
 
 				return new GetIntegrationInfoResults
 				{
 					IntegrationType = HostIntegrationType.MSAxapta.ToStringValue(),
-					MSAxVersion = mscrm.Version.ToStringValue(),
-					MSAxUrl = mscrm.Url,
-					MSAxNetTcpPort = mscrm.NetTcpEndpointPort,
-					ConfiguratorUrl = mscrm.ConfiguratorUrl,
-					OAuthClientId = mscrm.OAuth_ClientId,
-					OAuthUri = mscrm.OAuth_AuthUri
+					MSAxVersion = msax.Version.ToStringValue(),
+					MSAxUrl = msax.Url,
+					MSAxNetTcpPort = msax.NetTcpEndpointPort,
+					ConfiguratorUrl = msax.ConfiguratorUrl,
+					OAuthClientId = msax.OAuth_ClientId,
+					OAuthUri = msax.OAuth_AuthUri
 				};
 			}
 		}

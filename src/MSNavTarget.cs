@@ -59,15 +59,15 @@ namespace Renlerio.Services.Publisher
 		{
 			get
 			{
-				var mscrm = this._targetSite.Integration as MSNavIntegration;
+				var msnav = this._targetSite.Integration as MSNavIntegration;
 
 				return new GetIntegrationInfoResults
 				{
 					IntegrationType = HostIntegrationType.MSNav.ToStringValue(),
-					NavVersion = NavIdentifier.GetNavVersionString(mscrm.NavVersion),
-					NavUrl = mscrm.Url,
-					NavCompany = mscrm.CompanyName,
-					ConfiguratorUrl = mscrm.ConfiguratorUrl
+					NavVersion = NavIdentifier.GetNavVersionString(msnav.NavVersion),
+					NavUrl = msnav.Url,
+					NavCompany = msnav.CompanyName,
+					ConfiguratorUrl = msnav.ConfiguratorUrl
 				};
 			}
 		}

@@ -43,16 +43,16 @@ namespace Renlerio.Services.Publisher
 		{
 			get
 			{
-				var mscrm = this._targetSite.Integration as NetSuiteIntegration;
+				var netsuite = this._targetSite.Integration as NetSuiteIntegration;
 
 				return new GetIntegrationInfoResults
 				{
 					IntegrationType = HostIntegrationType.NetSuite.ToStringValue(),
-					NetSuiteVersion = mscrm.Version.ToStringValue(),
-					NetSuiteAccount = mscrm.Account,
-					NetSuiteIsSandbox = mscrm.IsSandbox,
-					NetSuiteIsBeta = mscrm.IsBeta,
-					ConfiguratorUrl = mscrm.ConfiguratorUrl
+					NetSuiteVersion = netsuite.Version.ToStringValue(),
+					NetSuiteAccount = netsuite.Account,
+					NetSuiteIsSandbox = netsuite.IsSandbox,
+					NetSuiteIsBeta = netsuite.IsBeta,
+					ConfiguratorUrl = netsuite.ConfiguratorUrl
 				};
 			}
 		}
