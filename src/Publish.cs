@@ -14,10 +14,10 @@ namespace Renlerio.Services.Publisher
 {
     public class Publish : IPublish
     {
-        private static readonly Renlerio.Services.Publisher.PubQueue.SyncQueue _queue;
-        private static readonly Renlerio.Services.Publisher.PubQueue.QueueWorker _queueWorker;
+        private static readonly PubQueue.SyncQueue _queue;
+        private static readonly PubQueue.QueueWorker _queueWorker;
 
-        private static readonly Dictionary<Renlerio.Services.Publisher.PubQueue.QueueItemBase, Renlerio.Services.Publisher.Contracts.PublishResult> _synchronousQueue;
+        private static readonly Dictionary<PubQueue.QueueItemBase, PublishResult> _synchronousQueue;
 
         const string ErrInvalidTargetSite = "Invalid target site; unable to use a Publisher Service that targets another Publisher Service.";
 
@@ -639,7 +639,7 @@ namespace Renlerio.Services.Publisher
                     var fileInfo = new NewFileInfo()
                     {
                         File = Path.GetFileName(filePath),
-                        Contents = System.IO.File.ReadAllBytes(filePath)
+                        Contents = File.ReadAllBytes(filePath)
                     };
                     fileInfos.Add(fileInfo);
                 }

@@ -78,11 +78,11 @@ namespace Renlerio.Services.Publisher
             var bytes = new byte[256];
             using (var tgt = new FileStream(targetFileName, FileMode.Create, FileAccess.Write))
             {
-                int bytesRead = src.Read(bytes, 0, 256);
+                int bytesRead = src.Read(bytes, 0, bytes.Length);
                 while (bytesRead > 0)
                 {
                     tgt.Write(bytes, 0, bytesRead);
-                    bytesRead = src.Read(bytes, 0, 256);
+                    bytesRead = src.Read(bytes, 0, bytes.Length);
                 }
                 tgt.Close();
             }
@@ -313,16 +313,16 @@ namespace Renlerio.Services.Publisher
         #region GetEntry
         internal static DirectoryEntry GetEntry(IEnumerable<string> webPaths, Dictionary<string, string> filters, string rootDirectory)
         {
-            var subDirs = new DirectoryInfo(getPath(webPaths.First(), rootDirectory));
-            if (!subDirs.Exists)
+            var directory = new DirectoryInfo(getPath(webPaths.First(), rootDirectory));
+            if (!directory.Exists)
                 return null;
 
             return new DirectoryEntry
             {
-                Name = subDirs.Name,
+                Name = directory.Name,
                 Type = "Folder",
-                FilePath = subDirs.FullName,
-                DirectoryEntries = getEntries(subDirs, filters)
+                FilePath = directory.FullName,
+                DirectoryEntries = getEntries(directory, filters)
             };
         }
 
@@ -340,10 +340,10 @@ namespace Renlerio.Services.Publisher
             return path;
         }
 
-        private static DirectoryEntry[] getEntries(DirectoryInfo subDirs, Dictionary<string, string> filters)
+        private static DirectoryEntry[] getEntries(DirectoryInfo directory, Dictionary<string, string> filters)
         {
             var entries = new List<DirectoryEntry>();
-            var dirs = subDirs.GetDirectories();
+            var dirs = directory.GetDirectories();
             foreach (var dir in dirs)
             {
                 var entry = new DirectoryEntry { Name = dir.Name, Type = "Folder" };
@@ -355,9 +355,9 @@ namespace Renlerio.Services.Publisher
                 }
                 entries.Add(entry);
             }
-            entries.AddRange(from file in filters.Values.Select(filterValues => new { filterStrings = filterValues, filters = filterValues.Split(';') })
-                             from filter in file.filters
-                             from subFile in subDirs.GetFiles(filter)
+            entries.AddRange(from filterSet in filters.Values.Select(filterValues => new { filterStrings = filterValues, filters = filterValues.Split(';') })
+                             from filter in filterSet.filters
+                             from subFile in directory.GetFiles(filter)
                              let entry = new DirectoryEntry { Name = subFile.Name,
                                                               FilePath = subFile.FullName,
                                                               Type = "File", LastModified = subFile.LastWriteTime, FileSize = subFile.Length }
